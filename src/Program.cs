@@ -226,7 +226,7 @@ namespace SDMXLogModifier
         /// <summary>
         /// Converts sequence codes from old flow (S001, S002, S003) to new flow (S00101, S00201, S00202)
         /// </summary>
-        #region 
+        #region Sequence code conversion
         static void ConvertOldSequenceToNew(string xmlPath)
         {
             if (!File.Exists(xmlPath))
